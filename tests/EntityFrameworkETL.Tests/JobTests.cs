@@ -1,0 +1,104 @@
+using EntityFrameworkETL;
+using Example;
+using System.Data.SqlClient;
+using System.Linq;
+using Xunit;
+
+namespace EntityFrameworkETL.Tests
+{
+    /// <summary>Each job of the library against the SQL Server stand-in, each test on databases of its own.</summary>
+    public class JobTests
+    {
+        private static readonly SqlServer.Server Server = StartServer();
+
+        private static SqlServer.Server StartServer()
+        {
+            var server = new SqlServer.Server(0);
+            _ = server.Serve();
+            return server;
+        }
+
+        private static Person[] People(params int[] ids)
+        {
+            return ids.Select(id => new Person { Id = id, Name = "Person " + id }).ToArray();
+        }
+
+        /// <summary>A connection string to a new database holding a People table with those people.</summary>
+        private static string Database(string name, string key, params Person[] people)
+        {
+            var connectionString = "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=" + name + ";User ID=sa;Password=stand-in";
+            Program.CreateTable(connectionString, key, people);
+            return connectionString;
+        }
+
+        /// <summary>The people in a database, as "Id Name".</summary>
+        private static string[] Rows(string connectionString)
+        {
+            using (var context = new PeopleContext(connectionString))
+            {
+                return context.People.OrderBy(p => p.Id).ToList().Select(p => p.Id + " " + p.Name).ToArray();
+            }
+        }
+
+        [Fact]
+        public void BatchInsertsCopiesTheRowsThatTheQueryKeeps()
+        {
+            var source = Database("CopySource", "Id int PRIMARY KEY", People(1, 2, 3, 4, 5));
+            var destination = Database("CopyDestination", "Id int PRIMARY KEY");
+
+            new ETL(connectionString => new PeopleContext(connectionString), source, destination).BatchInserts<Person>(3, false, q => q.Where(p => p.Id > 1));
+
+            Assert.Equal(new[] { "2 Person 2", "3 Person 3", "4 Person 4", "5 Person 5" }, Rows(destination));
+        }
+
+        [Fact]
+        public void BatchInsertsWithIdentityInsertKeepsTheSourceIds()
+        {
+            var source = Database("IdentitySource", "Id int PRIMARY KEY", People(7, 12, 30));
+            var destination = Database("IdentityDestination", "Id int IDENTITY PRIMARY KEY");
+            var recorder = new RecordingExecuteNonQuery();
+            var repository = new Repository(() => new PeopleContext(source), () => new PeopleContext(destination));
+
+            new ETL(repository, new ExecuteBatchCommands(repository.DestinationConnectionString(), recorder)).BatchInserts<Person>(10, true);
+
+            Assert.Equal(Rows(source), Rows(destination));
+            Assert.StartsWith("SET IDENTITY_INSERT [dbo].[People] ON;", recorder.Calls[0].Sql);
+        }
+
+        [Fact]
+        public void DeleteAllEmptiesTheDestinationOnly()
+        {
+            var source = Database("DeleteAllSource", "Id int PRIMARY KEY", People(1, 2));
+            var destination = Database("DeleteAllDestination", "Id int PRIMARY KEY", People(1, 2, 3));
+
+            new ETL(() => new PeopleContext(source), () => new PeopleContext(destination)).DeleteAll<Person>();
+
+            Assert.Empty(Rows(destination));
+            Assert.Equal(2, Rows(source).Length);
+        }
+
+        [Fact]
+        public void DeleteCommandsRemoveTheChosenRows()
+        {
+            var source = Database("DeleteSource", "Id int PRIMARY KEY");
+            var destination = Database("DeleteDestination", "Id int PRIMARY KEY", People(1, 2, 3));
+            var etl = new ETL(connectionString => new PeopleContext(connectionString), source, destination);
+
+            var chosen = etl.Repository.SelectDestinationForDelete<Person>().Where(p => p.Id != 2);
+            etl.ExecuteBatchCommands.Execute(etl.Repository.GetDeleteCommands(chosen));
+
+            Assert.Equal(new[] { "2 Person 2" }, Rows(destination));
+        }
+
+        [Fact]
+        public void CopyingIntoADestinationWithoutTheTableThrows()
+        {
+            var source = Database("MissingSource", "Id int PRIMARY KEY", People(1));
+            var destination = "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=Missing;User ID=sa;Password=stand-in";
+
+            var error = Assert.Throws<SqlException>(() => new ETL(connectionString => new PeopleContext(connectionString), source, destination).BatchInserts<Person>(10, false));
+
+            Assert.Contains("no such table: People", error.Message);
+        }
+    }
+}
