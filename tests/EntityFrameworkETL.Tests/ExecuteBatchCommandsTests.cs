@@ -40,7 +40,6 @@ namespace EntityFrameworkETL.Tests
             new ExecuteBatchCommands(null, recorder).Execute(commands);
 
             Assert.Equal(2, recorder.Calls.Count);
-            Assert.Equal(2000, recorder.Calls[0].Parameters.Length);
             Assert.Equal(Enumerable.Range(0, 2000).Select(i => "@p" + i), recorder.Calls[0].Parameters.Select(p => p.ParameterName));
             Assert.Contains("VALUES (@p1998, @p1999)", recorder.Calls[0].Sql);
             Assert.Equal("INSERT [dbo].[People]([Id], [Name])\nVALUES (@p0, @p1)", recorder.Calls[1].Sql.Trim());

@@ -23,12 +23,16 @@ namespace EntityFrameworkETL.Tests
             return ids.Select(id => new Person { Id = id, Name = "Person " + id }).ToArray();
         }
 
+        private static string ConnectionString(string database)
+        {
+            return "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=" + database + ";User ID=sa;Password=stand-in";
+        }
+
         /// <summary>A connection string to a new database holding a People table with those people.</summary>
         private static string Database(string name, string key, params Person[] people)
         {
-            var connectionString = "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=" + name + ";User ID=sa;Password=stand-in";
-            Program.CreateTable(connectionString, key, people);
-            return connectionString;
+            Program.CreateTable(ConnectionString(name), key, people);
+            return ConnectionString(name);
         }
 
         /// <summary>The people in a database, as "Id Name".</summary>
@@ -94,7 +98,7 @@ namespace EntityFrameworkETL.Tests
         public void CopyingIntoADestinationWithoutTheTableThrows()
         {
             var source = Database("MissingSource", "Id int PRIMARY KEY", People(1));
-            var destination = "Data Source=127.0.0.1," + Server.Port + ";Initial Catalog=Missing;User ID=sa;Password=stand-in";
+            var destination = ConnectionString("Missing");
 
             var error = Assert.Throws<SqlException>(() => new ETL(connectionString => new PeopleContext(connectionString), source, destination).BatchInserts<Person>(10, false));
 
