@@ -235,8 +235,19 @@ namespace SqlServer
                 foreach (var i in columns)
                 {
                     var value = reader.GetValue(i);
-                    var text = Encoding.Unicode.GetBytes(value.ToString());
-                    reply.Write(value is DBNull ? Bytes(isInt[i] ? (object)(byte)0 : (ushort)0xFFFF) : isInt[i] ? Bytes((byte)4, Convert.ToInt32(value)) : Bytes((ushort)text.Length, text));
+                    if (value is DBNull)
+                    {
+                        reply.Write(isInt[i] ? Bytes((byte)0) : Bytes((ushort)0xFFFF));
+                    }
+                    else if (isInt[i])
+                    {
+                        reply.Write(Bytes((byte)4, Convert.ToInt32(value)));
+                    }
+                    else
+                    {
+                        var text = Encoding.Unicode.GetBytes(value.ToString());
+                        reply.Write(Bytes((ushort)text.Length, text));
+                    }
                 }
             }
 

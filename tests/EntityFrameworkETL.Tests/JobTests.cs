@@ -31,8 +31,9 @@ namespace EntityFrameworkETL.Tests
         /// <summary>A connection string to a new database holding a People table with those people.</summary>
         private static string Database(string name, string key, params Person[] people)
         {
-            Program.CreateTable(ConnectionString(name), key, people);
-            return ConnectionString(name);
+            var connectionString = ConnectionString(name);
+            Program.CreateTable(connectionString, key, people);
+            return connectionString;
         }
 
         /// <summary>The people in a database, as "Id Name".</summary>
