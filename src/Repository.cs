@@ -56,18 +56,24 @@ namespace EntityFrameworkETL
             }
 
             DbInterception.Add(cachingInterceptor);
-            using (var destinationContext = DestinationContextFunction.Invoke())
+            try
             {
-                destinationContext.Configuration.AutoDetectChangesEnabled = false;
-                foreach(T i in items)
+                using (var destinationContext = DestinationContextFunction.Invoke())
                 {
-                    destinationContext.Set<T>().Add(i);
+                    destinationContext.Configuration.AutoDetectChangesEnabled = false;
+                    foreach(T i in items)
+                    {
+                        destinationContext.Set<T>().Add(i);
+                    }
+
+                    destinationContext.SaveChanges();
+
                 }
-
-                destinationContext.SaveChanges();
-
             }
-            DbInterception.Remove(cachingInterceptor);
+            finally
+            {
+                DbInterception.Remove(cachingInterceptor);
+            }
 
             return results;
         }
@@ -87,18 +93,24 @@ namespace EntityFrameworkETL
             var cachingInterceptor = new EntityFrameworkETL.Interceptors.CommandCacheInterceptor(x => { results.Add(x); });
 
             DbInterception.Add(cachingInterceptor);
-            using (var destinationContext = DestinationContextFunction.Invoke())
+            try
             {
-                destinationContext.Configuration.AutoDetectChangesEnabled = false;
-                foreach (T i in items)
+                using (var destinationContext = DestinationContextFunction.Invoke())
                 {
-                    destinationContext.Set<T>().Attach(i);
-                    destinationContext.Set<T>().Remove(i);
-                }
+                    destinationContext.Configuration.AutoDetectChangesEnabled = false;
+                    foreach (T i in items)
+                    {
+                        destinationContext.Set<T>().Attach(i);
+                        destinationContext.Set<T>().Remove(i);
+                    }
 
-                destinationContext.SaveChanges();
+                    destinationContext.SaveChanges();
+                }
             }
-            DbInterception.Remove(cachingInterceptor);
+            finally
+            {
+                DbInterception.Remove(cachingInterceptor);
+            }
 
             return results;
         }

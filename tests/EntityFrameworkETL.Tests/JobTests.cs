@@ -1,5 +1,6 @@
 using EntityFrameworkETL;
 using Example;
+using System;
 using System.Data.SqlClient;
 using System.Linq;
 using Xunit;
@@ -49,9 +50,12 @@ namespace EntityFrameworkETL.Tests
         public void BatchInsertsCopiesTheRowsThatTheQueryKeeps()
         {
             var source = Database("CopySource", "Id int PRIMARY KEY", People(1, 2, 3, 4, 5));
-            var destination = Database("CopyDestination", "Id int PRIMARY KEY");
+            var etl = new ETL(connectionString => new PeopleContext(connectionString), source, ConnectionString("CopyDestination"));
 
-            new ETL(connectionString => new PeopleContext(connectionString), source, destination).BatchInserts<Person>(3, false, q => q.Where(p => p.Id > 1));
+            // after a failed caching, EF's later commands, such as this CREATE TABLE, still run
+            Assert.Throws<InvalidOperationException>(() => etl.Repository.GetInsertCommands(People(1, 1), false));
+            var destination = Database("CopyDestination", "Id int PRIMARY KEY");
+            etl.BatchInserts<Person>(3, false, q => q.Where(p => p.Id > 1));
 
             Assert.Equal(new[] { "2 Person 2", "3 Person 3", "4 Person 4", "5 Person 5" }, Rows(destination));
         }
@@ -86,8 +90,9 @@ namespace EntityFrameworkETL.Tests
         public void DeleteCommandsRemoveTheChosenRows()
         {
             var source = Database("DeleteSource", "Id int PRIMARY KEY");
+            var etl = new ETL(connectionString => new PeopleContext(connectionString), source, ConnectionString("DeleteDestination"));
+            Assert.Throws<InvalidOperationException>(() => etl.Repository.GetDeleteCommands(People(1, 1)));
             var destination = Database("DeleteDestination", "Id int PRIMARY KEY", People(1, 2, 3));
-            var etl = new ETL(connectionString => new PeopleContext(connectionString), source, destination);
 
             var chosen = etl.Repository.SelectDestinationForDelete<Person>().Where(p => p.Id != 2);
             etl.ExecuteBatchCommands.Execute(etl.Repository.GetDeleteCommands(chosen));
