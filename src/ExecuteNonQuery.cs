@@ -9,12 +9,12 @@ namespace EntityFrameworkETL
     {
         public void Execute(string connectionString, string sql, params DbParameter[] parameters)
         {
-            if (sql.ToString() != String.Empty)
+            if (sql != String.Empty)
             {
                 using (var connection = new SqlConnection(connectionString))
                 using (var command = connection.CreateCommand())
                 {
-                    command.CommandText = sql.ToString();
+                    command.CommandText = sql;
                     command.Parameters.AddRange(parameters);
                     connection.Open();
                     command.ExecuteNonQuery();
