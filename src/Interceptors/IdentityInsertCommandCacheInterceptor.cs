@@ -23,9 +23,9 @@ namespace EntityFrameworkETL.Interceptors
         {
             if (command.CommandText.StartsWith("INSERT"))
             {
-                var tablename = command.CommandText.IndexOf(" ");
+                var indexofspace = command.CommandText.IndexOf(" ");
                 var indexofparenthesis = command.CommandText.IndexOf("(");
-                var table = command.CommandText.Substring(tablename, indexofparenthesis - tablename).Trim();
+                var table = command.CommandText.Substring(indexofspace, indexofparenthesis - indexofspace).Trim();
 
                 var sqlcommand = new StringBuilder();
 
