@@ -117,9 +117,9 @@ namespace EntityFrameworkETL
 
         public IEnumerable<T> SelectDestinationForDelete<T>() where T : class
         {
-            using(var destinatonContext = DestinationContextFunction.Invoke())
+            using(var destinationContext = DestinationContextFunction.Invoke())
             {
-                return destinatonContext.Set<T>().AsNoTracking().ToList();
+                return destinationContext.Set<T>().AsNoTracking().ToList();
             }        
         }
 
