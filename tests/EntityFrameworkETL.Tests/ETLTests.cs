@@ -7,8 +7,8 @@ using Xunit;
 
 namespace EntityFrameworkETL.Tests
 {
-    /// <summary>Each job of the library against the SQL Server stand-in, each test on databases of its own.</summary>
-    public class JobTests
+    /// <summary>ETL against the SQL Server stand-in, each test on databases of its own.</summary>
+    public class ETLTests
     {
         private static readonly SqlServer.Server Server = StartServer();
 
